@@ -42,8 +42,9 @@ internal class Program
             UseShellExecute = true,
             WorkingDirectory = Path.GetDirectoryName(Path.Combine(extractDirectory, manifest.Setup)),
             FileName = Path.Combine(extractDirectory, manifest.Setup),
-            LoadUserProfile = true
         };
+        if (OperatingSystem.IsWindows())
+            startInfo.LoadUserProfile = true;
         var process = Process.Start(startInfo);
         process!.WaitForExit();
     }
