@@ -15,7 +15,6 @@ public class ProgramTests
         return Encoding.ASCII.GetBytes("itz-u").Concat(new byte[] { 0xE8, 0x9D, 0xE2 })
             .Concat(Encoding.ASCII.GetBytes(bytes.Length.ToString("D16"))).Concat(bytes).ToArray();
     }
-
     [Fact]
     public void FindExeContentManifest_ChecksEach512KBoundaryButTheFirst()
     {
@@ -30,7 +29,6 @@ public class ProgramTests
         stream.SetLength(0x100000);
         Assert.Null(Program.FindExeContentManifest(stream));
     }
-
     [Fact]
     public void PackedExecutable_ExtractsPayloadAndRunsSetup()
     {
@@ -59,7 +57,6 @@ public class ProgramTests
 
         Assert.Empty(Directory.GetFileSystemEntries(Run(Path.Combine(AppContext.BaseDirectory, "Program"))));
     }
-
     // Runs the executable with a fresh TMPDIR and stubs/ first on PATH; returns that TMPDIR.
     private static string Run(string executable)
     {
