@@ -10,11 +10,11 @@ internal class Program
     private static async Task Main(string[] args)
     {
         var exePath = Process.GetCurrentProcess().MainModule!.FileName;
-        using var exeStream = File.OpenRead(exePath!);
+        using var exeStream = File.OpenRead(exePath);
         var manifest = FindExeContentManifest(exeStream);
         if (manifest is null) // self-contained / regular executable
             return;
-        var extractDirectory = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(exePath)!);
+        var extractDirectory = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(exePath));
         Directory.CreateDirectory(extractDirectory);
         // ZipStream is given the stream positioned after the manifest and the ContentSize value.
         using (var archive = new ZipArchive(new ZipStream(exeStream, manifest.ContentSize)))
