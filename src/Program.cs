@@ -24,7 +24,7 @@ internal class Program
                 var outputPath = Path.Combine(extractDirectory, entry.FullName);
                 // Bit 0x10 of the low attribute byte is the DOS directory flag, marking folder
                 // entries that have no trailing slash.
-                if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\') || ((entry.ExternalAttributes & 0xFF) & 0x10) == 0x10)
+                if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\') || ((FileAttributes)entry.ExternalAttributes).HasFlag(FileAttributes.Directory))
                     Directory.CreateDirectory(outputPath);
                 else
                 {
