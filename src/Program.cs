@@ -45,8 +45,7 @@ internal class Program
         };
         if (OperatingSystem.IsWindows())
             startInfo.LoadUserProfile = true;
-        var process = Process.Start(startInfo);
-        process!.WaitForExit();
+        Process.Start(startInfo)!.WaitForExit();
     }
     /// <summary>
     /// Returns null when no marker is found at any 512KB boundary.
